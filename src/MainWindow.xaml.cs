@@ -169,16 +169,18 @@ namespace Installer
         private static async Task RunSteamCMD(string steamcmd, string commandLine)
         {
             var startInfo = new ProcessStartInfo(steamcmd, commandLine) { UseShellExecute = false };
-            var process = Process.Start(startInfo);
 
-            while (!process.WaitForExit(100))
+            using (var process = Process.Start(startInfo))
             {
-                await Task.Yield();
-            }
+                while (!process.WaitForExit(100))
+                {
+                    await Task.Yield();
+                }
 
-            if (process.ExitCode != 0 && process.ExitCode != 7)
-            {
-                throw new InvalidOperationException($"SteamCMD exited with code {process.ExitCode}!");
+                if (process.ExitCode != 0 && process.ExitCode != 7)
+                {
+                    throw new InvalidOperationException($"SteamCMD exited with code {process.ExitCode}!");
+                }
             }
         }
 
