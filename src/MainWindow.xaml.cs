@@ -249,7 +249,7 @@ namespace Installer
 
             var steps = new List<Step>();
 
-            void af(CheckBox checkBox, Func<Task> action)
+            void addStep(CheckBox checkBox, Func<Task> action)
             {
                 if (checkBox.IsChecked == true)
                 {
@@ -269,7 +269,7 @@ namespace Installer
                 var steamcmdExe = steamcmdPath.Text;
                 var installPath = installDir.Text;
 
-                af(steamcmd, async () =>
+                addStep(steamcmd, async () =>
                 {
                     await DownloadAndUnZip(appSettings["steamcmd"].Value, Path.GetDirectoryName(steamcmdExe));
                     await RunSteamCMD(steamcmdExe, "+quit");
@@ -279,25 +279,25 @@ namespace Installer
                 {
                     var gameName = checkBox.Name;
 
-                    af(checkBox, async () =>
+                    addStep(checkBox, async () =>
                     {
                         await RunSteamCMD(steamcmdExe, $"+force_install_dir \"{installPath}\" +login anonymous +app_set_config 90 mod {gameName} +app_update 90 -beta steam_legacy validate +quit");
                     });
                 }
 
-                af(valveBots, async () => await InstallJkBotti(installPath, "valve"));
-                af(gearboxBots, async () => await InstallJkBotti(installPath, "gearbox"));
+                addStep(valveBots, async () => await InstallJkBotti(installPath, "valve"));
+                addStep(gearboxBots, async () => await InstallJkBotti(installPath, "gearbox"));
 
-                af(cstrikeDll, async () => await InstallReGameDll(installPath, "cstrike"));
-                af(czeroDll, async () => await InstallReGameDll(installPath, "czero"));
+                addStep(cstrikeDll, async () => await InstallReGameDll(installPath, "cstrike"));
+                addStep(czeroDll, async () => await InstallReGameDll(installPath, "czero"));
 
-                af(rehlds, async () =>
+                addStep(rehlds, async () =>
                 {
                     await DownloadFile(appSettings["swds.dll"].Value, Path.Combine(installPath, "swds.dll"));
                     await DownloadFile(appSettings["swds.pdb"].Value, Path.Combine(installPath, "swds.pdb"));
                 });
 
-                af(crossplay, async () =>
+                addStep(crossplay, async () =>
                 {
                     using (var memoryStream = new MemoryStream(Properties.Resources.CrossPlayZip))
                     using (var archive = new ZipArchive(memoryStream))
@@ -306,7 +306,7 @@ namespace Installer
                     }
                 });
 
-                af(crossplayAmxx, async () =>
+                addStep(crossplayAmxx, async () =>
                 {
                     await InstallMetamod(installPath, "crossplay");
 
@@ -328,12 +328,12 @@ namespace Installer
                     }
                 });
 
-                af(crossfastdl, async () =>
+                addStep(crossfastdl, async () =>
                 {
                     await DownloadAndUnZip(appSettings["crossfastdl"].Value, Path.Combine(installPath, "crossfastdl"));
                 });
 
-                af(shortcut, async () =>
+                addStep(shortcut, async () =>
                 {
                     using (var shortcut = new WindowsShortcut
                     {
