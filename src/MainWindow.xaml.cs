@@ -321,7 +321,7 @@ namespace Installer
                     using (var memoryStream = new MemoryStream(Properties.Resources.CrossPlayZip))
                     using (var archive = new ZipArchive(memoryStream))
                     {
-                        foreach (var amxxFile in archive.Entries.Where(eu => eu.Name.EndsWith(".amxx")))
+                        foreach (var amxxFile in archive.Entries.Where(entry => entry.Name.EndsWith(".amxx")))
                         {
                             AddLine(Path.Combine(installPath, "crossplay", "addons", "amxmodx", "configs", "plugins.ini"), amxxFile.Name);
                         }
